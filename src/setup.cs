@@ -104,9 +104,7 @@ internal static class Setup {
       Say("Ixdetec Business - preparing the installer...", "Ixdetec Business - menyediakan pemasang...");
       Console.WriteLine();
 
-      string basePath = Path.GetTempPath();
-      string prefix = "IxdetecBusinessSetup-";
-      tmp = Path.Combine(basePath, prefix + Guid.NewGuid().ToString("N").Substring(0, 12));
+      tmp = Path.Combine(Path.GetTempPath(), "IxdetecBusinessSetup-" + Guid.NewGuid().ToString("N").Substring(0, 12));
       Directory.CreateDirectory(tmp);
 
       // The trailing separator stops a sibling folder that shares the prefix from passing the
